@@ -18,14 +18,12 @@ namespace SCORMandXapiTester
             
             // The callback does nothing until CoreWebView2 exists, so a navigation requested
             // before initialization finishes is dropped.
-            viewModel.OnNavigateRequested = (url) =>
+            viewModel.OnNavigateRequested = async (url) =>
             {
                 if (PlayerWebView != null && PlayerWebView.CoreWebView2 != null)
                 {
                     // Clear cookies and storage before navigating to ensure a fresh session every launch
-                    PlayerWebView.CoreWebView2.Profile.ClearBrowsingDataAsync();
-                    // ClearBrowsingDataAsync is not awaited, so this navigation can start before
-                    // clearing completes.
+                    await PlayerWebView.CoreWebView2.Profile.ClearBrowsingDataAsync();
                     PlayerWebView.CoreWebView2.Navigate(url);
                 }
             };

@@ -186,9 +186,9 @@ namespace SCORMandXapiTester.ViewModels
             if (!string.IsNullOrEmpty(PlayerSource))
             {
                 _trackingSession.Clear();
-                // Only labels containing "Scorm" get SCORM state back; an "Unknown Format" course
-                // was initialised on upload but is not re-initialised on reload.
-                if (CourseTypeLabel.Contains("Scorm", StringComparison.OrdinalIgnoreCase))
+                // Every course that is not xAPI, Unknown Format included, gets SCORM 1.2 state back,
+                // as on upload.
+                if (CourseTypeLabel != nameof(CourseType.xAPI))
                 {
                     _trackingSession.InitializeScorm12();
                 }
@@ -215,30 +215,31 @@ namespace SCORMandXapiTester.ViewModels
             {
                 try
                 {
-                    // Disposing the writer flushes the file; the success box shows inside the
-                    // using block, before that flush.
+                    // Disposing the writer flushes the file, so the success box shows after the
+                    // using block.
                     using (var writer = new StreamWriter(saveFileDialog.FileName))
                     {
+                        // Every quoted field has its inner quotes doubled, so a value holding a
+                        // quote (suspend_data often holds JSON) stays one CSV cell. Fields are
+                        // dereferenced without a null check, unlike the search filter below.
+                        static string Csv(string value) => value.Replace("\"", "\"\"");
+
                         writer.WriteLine("--- Course Details ---");
-                        // Field values are wrapped in quotes without doubling inner quotes, so a
-                        // name containing a quote yields a malformed CSV cell.
-                        writer.WriteLine($"Course Name:,\"{CourseName}\"");
-                        writer.WriteLine($"Course ID:,\"{CourseId}\"");
-                        writer.WriteLine($"Completion Status:,\"{Tracking.CompletionStatus}\"");
-                        writer.WriteLine($"Success Status:,\"{Tracking.SuccessStatus}\"");
-                        writer.WriteLine($"Score:,\"{Tracking.Score}\"");
-                        writer.WriteLine($"Total Time:,\"{Tracking.TotalTime}\"");
+                        writer.WriteLine($"Course Name:,\"{Csv(CourseName)}\"");
+                        writer.WriteLine($"Course ID:,\"{Csv(CourseId)}\"");
+                        writer.WriteLine($"Completion Status:,\"{Csv(Tracking.CompletionStatus)}\"");
+                        writer.WriteLine($"Success Status:,\"{Csv(Tracking.SuccessStatus)}\"");
+                        writer.WriteLine($"Score:,\"{Csv(Tracking.Score)}\"");
+                        writer.WriteLine($"Total Time:,\"{Csv(Tracking.TotalTime)}\"");
                         writer.WriteLine();
                         writer.WriteLine("Timestamp,Type,Method,Param1,Param2,Result,Payload");
                         
                         foreach (var e in Events)
                         {
-                            // Only the payload has its quotes doubled; it is also dereferenced
-                            // without a null check, unlike the search filter below.
-                            writer.WriteLine($"{e.Timestamp:O},{e.EventType},\"{e.ScormMethod}\",\"{e.ScormParam1}\",\"{e.ScormParam2}\",\"{e.ScormResult}\",\"{e.XapiPayload.Replace("\"", "\"\"")}\"");
+                            writer.WriteLine($"{e.Timestamp:O},{e.EventType},\"{Csv(e.ScormMethod)}\",\"{Csv(e.ScormParam1)}\",\"{Csv(e.ScormParam2)}\",\"{Csv(e.ScormResult)}\",\"{Csv(e.XapiPayload)}\"");
                         }
-                        MessageBox.Show("Exported successfully!", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
+                    MessageBox.Show("Exported successfully!", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 catch (Exception ex)
                 {
