@@ -40,7 +40,7 @@ namespace SCORMandXapiTester.Tests
                 Assert.Equal(new[] { statement, "{}" }, received);
 
                 var about = JsonDocument.Parse(await _http.GetStringAsync(_serverManager.BaseUrl + "/xapi/about")).RootElement;
-                Assert.Equal("1.0.3", about.GetProperty("version").GetString());
+                Assert.Equal("1.0.3", about.GetProperty("version").EnumerateArray().Single().GetString());
 
                 var preflight = await _http.SendAsync(new HttpRequestMessage(HttpMethod.Options, _serverManager.BaseUrl + "/xapi/statements"));
                 Assert.Equal(HttpStatusCode.OK, preflight.StatusCode);

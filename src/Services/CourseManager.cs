@@ -96,8 +96,8 @@ namespace SCORMandXapiTester.Services
         }
 
         /// <summary>
-        /// Any schemaversion that contains "2004" counts as SCORM 2004. Anything else, including a
-        /// missing metadata element, counts as SCORM 1.2.
+        /// Any schemaversion that contains "2004", or "CAM 1.3" as 2004 2nd Edition writes it, counts
+        /// as SCORM 2004. Anything else, including a missing metadata element, counts as SCORM 1.2.
         /// </summary>
         private (CourseType type, string entry, string courseId, string title) ParseImsManifest(string path)
         {
@@ -111,7 +111,7 @@ namespace SCORMandXapiTester.Services
 
                 var version = doc.Root?.Element(ns + "metadata")?.Element(ns + "schemaversion")?.Value;
                 var type = CourseType.Scorm12;
-                if (version != null && version.Contains("2004"))
+                if (version != null && (version.Contains("2004") || version.Contains("CAM 1.3")))
                 {
                     type = CourseType.Scorm2004;
                 }

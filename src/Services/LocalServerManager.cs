@@ -59,10 +59,11 @@ namespace SCORMandXapiTester.Services
                 });
             });
 
-            _app = builder.Build();
+            // The app is kept only once it has started, so a failed start can be tried again.
+            var app = builder.Build();
 
             // Global CORS and xAPI Headers Middleware
-            _app.Use(async (context, next) =>
+            app.Use(async (context, next) =>
             {
                 // Headers are set on every response before the pipeline continues. This includes
                 // static files, whose responses skip the CORS middleware.
@@ -83,20 +84,20 @@ namespace SCORMandXapiTester.Services
                 await next();
             });
 
-            _app.UseCors();
+            app.UseCors();
 
             // Ensure the static files directory exists
             if (!Directory.Exists(staticFilesPath))
                 Directory.CreateDirectory(staticFilesPath);
 
-            _app.UseStaticFiles(new StaticFileOptions
+            app.UseStaticFiles(new StaticFileOptions
             {
                 FileProvider = new PhysicalFileProvider(staticFilesPath),
                 RequestPath = ""
             });
 
             // xAPI Endpoints
-            _app.MapPost("/xapi/statements", async (HttpContext context) =>
+            app.MapPost("/xapi/statements", async (HttpContext context) =>
             {
                 using var reader = new StreamReader(context.Request.Body);
                 var body = await reader.ReadToEndAsync();
@@ -108,7 +109,7 @@ namespace SCORMandXapiTester.Services
                 return Results.Ok(new[] { Guid.NewGuid().ToString() });
             });
 
-            _app.MapPut("/xapi/statements", async (HttpContext context) =>
+            app.MapPut("/xapi/statements", async (HttpContext context) =>
             {
                 using var reader = new StreamReader(context.Request.Body);
                 var body = await reader.ReadToEndAsync();
@@ -116,9 +117,10 @@ namespace SCORMandXapiTester.Services
                 return Results.NoContent();
             });
 
-            _app.MapGet("/xapi/about", () => Results.Ok(new { version = "1.0.3" }));
+            app.MapGet("/xapi/about", () => Results.Ok(new { version = new[] { "1.0.3" } }));
 
-            await _app.StartAsync();
+            await app.StartAsync();
+            _app = app;
         }
 
         /// <summary>
