@@ -1,6 +1,3 @@
-using System;
-using System.IO.Compression;
-
 namespace SCORMandXapiTester.Services
 {
     /// <summary>

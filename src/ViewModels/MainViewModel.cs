@@ -10,7 +10,6 @@ using SCORMandXapiTester.Models;
 using SCORMandXapiTester.Services;
 using System.Windows;
 using System.Windows.Data;
-using System.Diagnostics.CodeAnalysis;
 using System.Text;
 
 namespace SCORMandXapiTester.ViewModels
