@@ -7,7 +7,7 @@ namespace SCORMandXapiTester
     /// <summary>
     /// Interaction logic for App.xaml
     /// </summary>
-    public partial class App : System.Windows.Application
+    public partial class App : Application
     {
         /// <summary>
         /// Created in the App constructor, so it is set before OnStartup or OnExit can read it.

@@ -33,8 +33,8 @@ namespace SCORMandXapiTester
 
         private async void InitializeWebViewAsync()
         {
-            var userDataFolder = System.IO.Path.Combine(
-                System.IO.Path.GetTempPath(),
+            var userDataFolder = Path.Combine(
+                Path.GetTempPath(),
                 "SCORMandXapiTester",
                 "WebView2");
 

@@ -131,8 +131,7 @@ namespace SCORMandXapiTester.Services
             {
                 if (input.StartsWith("P", StringComparison.OrdinalIgnoreCase))
                 {
-                    // Use global XmlConvert
-                    ts = System.Xml.XmlConvert.ToTimeSpan(input);
+                    ts = XmlConvert.ToTimeSpan(input);
                 }
                 else if (!TimeSpan.TryParse(input, out ts))
                 {

@@ -124,7 +124,7 @@ namespace SCORMandXapiTester.ViewModels
                     CourseTypeLabel = course.Type == CourseType.Unknown ? "Unknown Format" : course.Type.ToString();
 
                     CourseStatusText = $"Loaded: {Path.GetFileName(openFileDialog.FileName)}";
-                    LoadedFileName = System.IO.Path.GetFileName(openFileDialog.FileName);
+                    LoadedFileName = Path.GetFileName(openFileDialog.FileName);
                     CourseName = course.CourseName;
                     CourseId = course.CourseId;
                     HasCourse = true;
@@ -204,7 +204,7 @@ namespace SCORMandXapiTester.ViewModels
         [RelayCommand]
         private void ExportLogs()
         {
-            var saveFileDialog = new Microsoft.Win32.SaveFileDialog
+            var saveFileDialog = new SaveFileDialog
             {
                 Filter = "CSV File (*.csv)|*.csv",
                 FileName = "tracking_log.csv"
