@@ -40,7 +40,7 @@ namespace SCORMandXapiTester.Services
         {
             if (te.EventType == TrackingEventType.ScormCall)
             {
-                // SCORM 1.2
+                // SCORM 1.2 and 2004 SetValue calls
                 if (te.ScormMethod == "LMSSetValue" || te.ScormMethod == "SetValue")
                 {
                     // 1.2 lesson_status and 2004 completion_status both feed the completion field.
